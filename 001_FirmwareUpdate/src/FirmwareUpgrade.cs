@@ -131,7 +131,7 @@ namespace FirmwareUpdate
             // check only warns, and the download goes on.
             if (driveModel != fwu_DriveModel.LXM28)
             {
-                if (emberMode != fwu_mode.boot_mode)
+                if (emberMode != fwu_mode.hw_mode)
                 {
                     if (!verifyVersions())
                     {
@@ -624,7 +624,7 @@ namespace FirmwareUpdate
 
                 fwu_status stat;
 
-                if (emberMode == fwu_mode.boot_mode)
+                if (emberMode == fwu_mode.hw_mode)
                 {
                     // fwuClose sets forceClose, and every loop checks it to stop without
                     // reporting.
@@ -827,7 +827,7 @@ namespace FirmwareUpdate
                 currentLineInFile = 0;
                 lastLineShown = 0;
 
-                if (emberMode != fwu_mode.boot_mode)
+                if (emberMode != fwu_mode.hw_mode)
                 {
                     // The order matters. The drive is taken out of Modbus into ASCII first,
                     // versions are read to decide forceProtocol, enable is checked (the user may
@@ -1660,7 +1660,7 @@ namespace FirmwareUpdate
 
 
             SendPacket(data, len);
-            drvRes = fwuComPort.waitForDriveResponse(lineType);
+            drvRes = fwuComPort.waitForDriveResponse((SimpleSerialPort.LineType)lineType);
             // Response codes: positive means the line was accepted, below -99 means the drive
             // wants the whole file resent, and anything else triggers line retries.
             if (drvRes > 0)
@@ -1702,7 +1702,7 @@ namespace FirmwareUpdate
             int drvRes = 0;
 
             SendPacket(data, len);
-            drvRes = fwuComPort.waitForDriveResponse(lineType);
+            drvRes = fwuComPort.waitForDriveResponse((SimpleSerialPort.LineType)lineType);
             string test = "Line: " + currentLineInFile + ", type: " + lineType + ", Response: " + drvRes; ;
             if (drvRes > 0)
             {

@@ -443,7 +443,7 @@ namespace FirmwareUpdateApp
                 fwu_status downloadCode = fwuLib.fwuStartDownload();
                 // Only the start is checked here; success or failure arrives later through
                 // callBack.
-                if (downloadCode != fwu_status.downloadStarted)
+                if (downloadCode != fwu_status.success)
                 {
                     showMsgBox("Error in FWU DLL. Code =  " + downloadCode.ToString());
                 }
@@ -498,8 +498,8 @@ namespace FirmwareUpdateApp
         {
             try
             {
-                fwu_mode         fwuMode   = fwu_mode.software;
-                fwu_optiLevel    fwuOptim  = fwu_optiLevel.high;
+                fwu_mode         fwuMode   = fwu_mode.sw_mode;
+                fwu_optiLevel    fwuOptim  = fwu_optiLevel.mergeLines;
 
                 if (!setFwFileName())
                 {
@@ -511,7 +511,7 @@ namespace FirmwareUpdateApp
                 }
                 if (rbHardware.Checked)
                 {
-                    fwuMode = fwu_mode.hardware;
+                    fwuMode = fwu_mode.hw_mode;
                 }
                 if (cbDisableOptim.Checked)
                 {
@@ -532,7 +532,7 @@ namespace FirmwareUpdateApp
                     fwuOptions.ResidentFileName = Path.GetDirectoryName(Application.ExecutablePath) + "\\" + fwuOptions.ResidentFileName;
                 }
 
-                if (fwuMode == fwu_mode.hardware)
+                if (fwuMode == fwu_mode.hw_mode)
                 {
                     if (string.IsNullOrEmpty(fwuOptions.EmberFileName))
                     {
@@ -718,7 +718,7 @@ namespace FirmwareUpdateApp
             // type and closes the form, so a script can read the result.
             if (fwuOptions.SilenceMode)
             {
-                if ((state == fwu_MsgType.error) || (state == fwu_MsgType.end))
+                if ((state == fwu_MsgType.error) || (state == fwu_MsgType.done))
                 {
                     Environment.ExitCode = (int)state;
                     Close();
@@ -745,7 +745,7 @@ namespace FirmwareUpdateApp
 
                 switch (msgType)
                 {
-                    case fwu_MsgType.mode:
+                    case fwu_MsgType.startFile:
                         string tMsg = msg;
                         if (tMsg.Length > maxFormLineLength)
                         {
@@ -756,11 +756,11 @@ namespace FirmwareUpdateApp
                         lblMode.Text = iStr(tMsg);
                         progressBar1.Value = 0;
                         break;
-                    case fwu_MsgType.info:
-                    case fwu_MsgType.step:
+                    case fwu_MsgType.log:
+                    case fwu_MsgType.sendingLine:
                         Msg = iStr("Sending line: ") + line.ToString();
                         break;
-                    case fwu_MsgType.erase:
+                    case fwu_MsgType.eraseLine:
                         Msg = iStr("Sending Erase command at line: ") + line.ToString();
                         break;
                     case fwu_MsgType.error:
@@ -771,7 +771,7 @@ namespace FirmwareUpdateApp
                         break;
                     // End of download returns at once: afterDownLoad handles cleanup, and the
                     // label, log and progress bar updates below are skipped.
-                    case fwu_MsgType.end:
+                    case fwu_MsgType.done:
                         afterDownLoad();
                         return;
                     case fwu_MsgType.emberError:
@@ -784,7 +784,7 @@ namespace FirmwareUpdateApp
 
                 // Step messages are logged with their text only; all other types are prefixed with
                 // the type name and the formatted message.
-                if (msgType != fwu_MsgType.step)
+                if (msgType != fwu_MsgType.sendingLine)
                 {
                     msg = msgType.ToString() + ":" + Msg + " : " + msg;
                 }
@@ -795,7 +795,7 @@ namespace FirmwareUpdateApp
                 }
 
                 // msg is "step"
-                if (msgType == fwu_MsgType.step && ((percent > progressBar1.Minimum) && (percent < progressBar1.Maximum)))
+                if (msgType == fwu_MsgType.sendingLine && ((percent > progressBar1.Minimum) && (percent < progressBar1.Maximum)))
                 {
                     progressBar1.Value = percent;
                 }

@@ -44,7 +44,7 @@ namespace FirmwareUpdateApp
             FirmwareFileName = "Drive_FW.i00";
             ResidentFileName = "Resident.i00";
             EmberFileName = "Ember.a00";
-            DriveModel = fwu_DriveModel.model090;
+            DriveModel = fwu_DriveModel.CDHD;
             BaudRate = 115200;
             // DriveID is held as a string, and the default address is "0".
             DriveID = "0";
@@ -53,7 +53,7 @@ namespace FirmwareUpdateApp
             SetHwMode = false;
             AllowRestoreParameters = false;
             AllowDisableOpti = false;
-            LogLevel = fwu_logLevel.debug;
+            LogLevel = fwu_logLevel.logLine;
             AutoStart = false;
             SilenceMode = false;
             TryHighSpeed = false;
