@@ -1156,12 +1156,12 @@ namespace FirmwareUpdate
                     }
 
                     // Relies on the numeric order of fwu_status: values below 5 end the file
-                    // attempt with that status. retryFile is returned here as well, so
-                    // downloadFWandRetry can restart the file.
+                    // attempt with that status. retryFile is returned without an error report,
+                    // which would close the port, so downloadFWandRetry can restart the file.
                     if (((int)status) < 5)
                     {
                         string errStr = "Error sending line. type:" + type.ToString() + " Number: " + currentLineInFile.ToString();
-                        reportError(errStr, fwu_MsgType.error);
+                        if (status != fwu_status.retryFile) reportError(errStr, fwu_MsgType.error);
                         return status;
                     }
                 }

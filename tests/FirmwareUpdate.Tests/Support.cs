@@ -95,13 +95,13 @@ namespace FirmwareUpdate.Tests
             return (int)((address * 0x9E37 + 0x23) & 0xffff);
         }
 
-        // Records of eight words each from the address on, 0x23 and 0x5C bytes among them.
-        public static IEnumerable<string> Data(int address, int records)
+        // Contiguous records of eight (or the given count of) words each from the address on.
+        public static IEnumerable<string> Data(int address, int records, int words = 8)
         {
             for (int r = 0; r < records; r++)
             {
-                int at = address + r * 8;
-                yield return Record(at, 0, Enumerable.Range(at, 8).SelectMany(a => new[] { Word(a) >> 8, Word(a) & 0xff }).ToArray());
+                int at = address + r * words;
+                yield return Record(at, 0, Enumerable.Range(at, words).SelectMany(a => new[] { Word(a) >> 8, Word(a) & 0xff }).ToArray());
             }
         }
 
@@ -135,6 +135,7 @@ namespace FirmwareUpdate.Tests
     public class Download
     {
         public string Firmware;
+        public string Port;
         public string Ember = "";
         public string Resident = "";
         public fwu_DriveModel Model = fwu_DriveModel.CDHD;
@@ -146,34 +147,38 @@ namespace FirmwareUpdate.Tests
         public int FastBaudRate = 0;
         public readonly List<string> Messages = new List<string>();
         public fwu_MsgType Last = fwu_MsgType.ready;
+        // Called with the line number of each line or erase message, before the line is sent.
+        public Action<int> OnLine = lineNum => { };
 
         public fwu_status Run(Line line, int seconds = 60)
         {
             var lib = new FirmwareUpgrade();
-            var end = new ManualResetEvent(false);
             lib.callBackFunc = (type, lineNum, percent, msg) =>
             {
                 lock (Messages)
                 {
                     Messages.Add(type + ": " + msg);
                 }
+                if (type == fwu_MsgType.sendingLine || type == fwu_MsgType.eraseLine)
+                {
+                    OnLine(lineNum);
+                }
                 if (type == fwu_MsgType.done || type == fwu_MsgType.error || type == fwu_MsgType.emberError)
                 {
                     Last = type;
                     lib.fwuClose();
-                    end.Set();
                 }
                 return true;
             };
             lib.fwuSetFileNames(Ember, Firmware, Resident);
             lib.fwuSetDriveModel(Model);
-            lib.fwuSetComPort(line.Port, BaudRate, Protocol, Id);
+            lib.fwuSetComPort(Port ?? line.Port, BaudRate, Protocol, Id);
             lib.fwuSetOptions(Mode, Optimization, fwu_logLevel.logLine, FastBaudRate);
             fwu_status status = lib.fwuStartDownload();
-            if (status == fwu_status.success)
+            var thread = (Thread)typeof(FirmwareUpgrade).GetField("downloadThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lib);
+            if (thread != null)
             {
-                Assert.True(end.WaitOne(seconds * 1000), "no end of download: " + string.Join(" | ", Messages));
-                Thread.Sleep(300);
+                Assert.True(thread.Join(seconds * 1000), "no end of download: " + string.Join(" | ", Messages));
             }
             return status;
         }
@@ -190,9 +195,9 @@ namespace FirmwareUpdate.Tests
     public static class Check
     {
         // Every word of the records from the address on is in the drive.
-        public static void Holds(Drive drive, int address, int records)
+        public static void Holds(Drive drive, int address, int records, int words = 8)
         {
-            for (long a = address; a < address + records * 8; a++)
+            for (long a = address; a < address + records * words; a++)
             {
                 Assert.True(drive.Words.ContainsKey(a), "word missing at 0x" + a.ToString("X"));
                 Assert.Equal(Hex.Word(a), drive.Words[a]);
