@@ -798,6 +798,7 @@ namespace FirmwareUpdateApp
                 if (msgType == fwu_MsgType.sendingLine && ((percent > progressBar1.Minimum) && (percent < progressBar1.Maximum)))
                 {
                     progressBar1.Value = percent;
+                    estimateRemainingTime(percent);
                 }
                 progressBar1.Refresh();
 

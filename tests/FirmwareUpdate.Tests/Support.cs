@@ -5,8 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Serialization;
 using DriveStandIn;
 using FirmwareUpdate;
+using FirmwareUpdateApp;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -202,6 +205,80 @@ namespace FirmwareUpdate.Tests
                 Assert.True(drive.Words.ContainsKey(a), "word missing at 0x" + a.ToString("X"));
                 Assert.Equal(Hex.Word(a), drive.Words[a]);
             }
+        }
+    }
+
+    // The program's main window built in this process as Main builds it. The test runner stands
+    // for its exe, so FWU_Config.xml and the log are beside the runner; COM2 is the line's end.
+    public sealed class Window : IDisposable
+    {
+        public static readonly string Dir = Path.GetDirectoryName(Application.ExecutablePath);
+        public static readonly string Config = Path.Combine(Dir, "FWU_Config.xml");
+        public readonly FirmwareUpdateForm Form;
+
+        public Window(Line line, FwuOptions options)
+        {
+            Environment.CurrentDirectory = line.Dir;
+            using (var writer = File.Create(Config))
+            {
+                new XmlSerializer(typeof(FwuOptions)).Serialize(writer, options);
+            }
+            Form = new FirmwareUpdateForm();
+            Form.Show();
+            Application.DoEvents();
+        }
+
+        public static FwuOptions Options()
+        {
+            using (var reader = File.OpenRead(Config))
+            {
+                return (FwuOptions)new XmlSerializer(typeof(FwuOptions)).Deserialize(reader);
+            }
+        }
+
+        public string Log { get { return File.ReadAllText(Path.Combine(Dir, "FirmwareUpdate.Log")); } }
+
+        public T Get<T>(string field)
+        {
+            return (T)typeof(FirmwareUpdateForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+        }
+
+        public void Set(string field, object value)
+        {
+            typeof(FirmwareUpdateForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, value);
+        }
+
+        public string Text(string control)
+        {
+            return Get<Control>(control).Text.Trim();
+        }
+
+        public object Call(string method, params object[] args)
+        {
+            return typeof(FirmwareUpdateForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(Form, args);
+        }
+
+        public void Click(string handler)
+        {
+            Call(handler, Form, EventArgs.Empty);
+        }
+
+        // Start, then the window's messages until the download has ended; the status line.
+        public string Download(int seconds = 90)
+        {
+            Click("btnStart_Click");
+            for (int i = 0; i < seconds * 100 && Get<FirmwareUpgrade>("fwuLib") != null; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Application.DoEvents();
+            return Text("lblInProgress");
+        }
+
+        public void Dispose()
+        {
+            Form.Dispose();
         }
     }
 }
