@@ -254,7 +254,7 @@ namespace DriveStandIn
                     break;
                 case 1:
                     Console.WriteLine("end of file: erased " + string.Join(", ", Erased) + "; words received " +
-                                      wordsReceived + ", held " + Words.Count);
+                                      wordsReceived + ", held " + Words.Count + "; packets since start " + Packets);
                     mode = Model == "LXM28" ? Mode.Modbus : Mode.Command;
                     selected = true;
                     break;
