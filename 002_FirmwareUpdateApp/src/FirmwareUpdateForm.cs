@@ -794,7 +794,7 @@ namespace FirmwareUpdateApp
                     logToFile(msg);
                 }
 
-                // msg is "step"
+                // msg is "sendingLine"
                 if (msgType == fwu_MsgType.sendingLine && ((percent > progressBar1.Minimum) && (percent < progressBar1.Maximum)))
                 {
                     progressBar1.Value = percent;
