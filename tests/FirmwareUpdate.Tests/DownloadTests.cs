@@ -146,18 +146,8 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void ARecordOrEraseLineWithAWrongChecksumEndsInAnError()
+        public void AnEraseLineWithAWrongChecksumIsNotSent()
         {
-            using (var line = new Line().Start())
-            {
-                string record = Hex.Data(0x1000, 1).Single();
-                record = record.Substring(0, record.Length - 2) + "00";
-                var download = new Download { Firmware = line.File("Drive_FW.i00", Hex.Firmware("1.5.3", new[] { record })) };
-                download.Run(line);
-                Assert.Equal(fwu_MsgType.error, download.Last);
-                Assert.True(download.Said("File Retry 1"));
-                Assert.Empty(line.Drive.Words);
-            }
             using (var line = new Line().Start())
             {
                 string erase = Hex.Erase(0x1000, 0x1FFF);

@@ -215,16 +215,17 @@ namespace FirmwareUpdate.Tests
                 window.Call("updateTotalTime");
                 Assert.Equal("Estimated time: 16 Seconds", window.Text("lblEstimatedTime"));
 
-                window.Set("estimatedTotalTime", 162);
-                window.Set("downLoadStartTime", DateTime.Now);
-                window.Set("lastReporteTime", 1200);
-                window.Call("estimateRemainingTime", 1);
+                // The remaining time, shown as the line messages of a download come in.
+                window.Get<CheckBox>("cbHighSpeed").Checked = false;
+                window.Call("InitialGUI");
+                window.Call("ReportDownloadProgress", fwu_MsgType.sendingLine, 10, 50, "");
                 Assert.Equal("Estimated time to finish: 162 Seconds.", window.Text("lblRestoreParams"));
                 window.Set("lastReporteTime", 164);
-                window.Call("estimateRemainingTime", 2);
-                Assert.Equal("Estimated time to finish: 162 Seconds.", window.Text("lblRestoreParams"));
+                window.Get<Label>("lblRestoreParams").Text = "";
+                window.Call("ReportDownloadProgress", fwu_MsgType.sendingLine, 20, 60, "");
+                Assert.Equal("", window.Text("lblRestoreParams"));
                 window.Set("downLoadStartTime", DateTime.Now.AddSeconds(-100));
-                window.Call("estimateRemainingTime", 60);
+                window.Call("ReportDownloadProgress", fwu_MsgType.sendingLine, 30, 70, "");
                 Assert.Equal("Estimated time to finish: 62 Seconds.", window.Text("lblRestoreParams"));
             }
         }
