@@ -31,7 +31,7 @@ namespace DriveStandIn
         public readonly SortedDictionary<long, int> Words = new SortedDictionary<long, int>();
         public int Packets;
 
-        enum Mode { Command, Download, Boot, Modbus, Silent }
+        enum Mode { Command, Download, Boot, Modbus }
         SerialPort port;
         Thread thread;
         volatile bool stop;
@@ -275,7 +275,7 @@ namespace DriveStandIn
             port.Write("A");
             if (EchoWord() != 0x08AA)
             {
-                mode = Mode.Silent;
+                // A wrong key: the boot loader stops echoing.
                 while (true)
                 {
                     Next();

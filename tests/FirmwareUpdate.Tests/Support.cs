@@ -25,9 +25,9 @@ namespace FirmwareUpdate.Tests
         readonly Process socat;
         bool started;
 
-        public Line(string dir = null)
+        public Line()
         {
-            Dir = dir ?? Scratch();
+            Dir = Scratch();
             socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=COM2,ignoreeof pty,raw,echo=0,link=DRIVE,ignoreeof")
             {
                 WorkingDirectory = Dir,
