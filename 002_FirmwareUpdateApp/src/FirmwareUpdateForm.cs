@@ -1320,8 +1320,9 @@ namespace FirmwareUpdateApp
         {
             string msg = "";
             string response = simpleCom.getDriveResponse("INFO");
-            // A missing or short reply only produces a message; the method still returns true, so
-            // the connect loop counts it as connected.
+            // A missing or short reply, or an error reply, returns false, so the connect loop
+            // does not count it as connected. While the loop runs, the message box is skipped so
+            // retries are not interrupted.
             if (string.IsNullOrWhiteSpace(response) || response.Length < 3)
             {
                 msg = "No response from Drive ID:" + fwuOptions.DriveID +
@@ -1331,12 +1332,12 @@ namespace FirmwareUpdateApp
             {
                 msg = "Drive report error: " + response;
             }
-            if (msg != "")
+            if (msg != "" && !tryConnectionInProgress)
             {
                 showMsgBox(msg);
             }
             updateDriveInfoCDHD(response);
-            return true;
+            return msg == "";
         }
 
         private void updateDriveInfoCDHD(string response)

@@ -102,6 +102,31 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
+        public void J10_ASilentLineIsNotTakenForADriveWhenConnectingOnStart()
+        {
+            using (var line = new Line())
+            using (var window = new Window(line, Options(line)))
+            using (var user = new System.Windows.Forms.Timer { Interval = 1500 })
+            {
+                // The user presses Stop while the connection is checked, and OK on any message.
+                user.Tick += (sender, e) =>
+                {
+                    if (window.Get<bool>("tryConnectionInProgress"))
+                    {
+                        window.Click("btnStart_Click");
+                    }
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form != window.Form).ToList())
+                    {
+                        box.Close();
+                    }
+                };
+                user.Start();
+                Assert.False((bool)window.Call("tryConnect"));
+                Assert.Contains("Stopping try connect", window.Log);
+            }
+        }
+
+        [Fact]
         public void J11_ProductionModeHidesTheSettingsAndDownloadsTheOneFileBesideTheExe()
         {
             string firmware = Path.Combine(Window.Dir, "Production_FW.i00");
