@@ -250,15 +250,20 @@ namespace FirmwareUpdateApp
 
         private void readXML(string path)
         {
+            XmlReader reader = null;
             try
             {
-                XmlReader reader = XmlReader.Create(path);
+                reader = XmlReader.Create(path);
                 XmlSerializer xml = new XmlSerializer(typeof(FwuOptions));
                 fwuOptions = (FwuOptions)xml.Deserialize(reader);
                 reader.Close();
             }
             catch
             {
+                if (reader != null)
+                {
+                    reader.Close();
+                }
                 showMsgBox("Fail to read options file: " + path);
             }
         }
@@ -377,8 +382,8 @@ namespace FirmwareUpdateApp
                 fwuLib.fwuSetComPort(fwuOptions.PortName, fwuOptions.BaudRate, fwuOptions.Protocol, fwuOptions.DriveID);
                 return 1;
             }
-            // On a 0 result the port is left open and the same SimpleSerialPort is opened again
-            // for the next attempt.
+            // On a 0 result the port is already closed: write refuses the lone carriage return in
+            // tryVerOrFlash and closes the port, and each later probe opens and closes it.
             return 0;
         }
 
@@ -597,9 +602,9 @@ namespace FirmwareUpdateApp
             // In production mode tbFwFileName has just been set from the single .i00 file beside
             // the executable; otherwise the typed or browsed path is used.
             fwuOptions.FirmwareFileName = tbFwFileName.Text;
-            // The extension check runs before the existence check and is case-sensitive, so ".I00"
-            // is rejected.
-            if (!fwuOptions.FirmwareFileName.EndsWith(".i00"))
+            // The extension check runs before the existence check and ignores case, as the file
+            // search and the browse filter do, so ".I00" is accepted.
+            if (!fwuOptions.FirmwareFileName.EndsWith(".i00", StringComparison.OrdinalIgnoreCase))
             {
                 if (!fwuOptions.SilenceMode)
                 {
