@@ -308,8 +308,8 @@ namespace FirmwareUpdate
             try
             {
                 myResFile = new StreamReader(fileName);
-                char[] delimiterChars2 = { '\r', '\n' }; //"\r\n"
-                string[] resFileLines = myResFile.ReadToEnd().Split(delimiterChars2, StringSplitOptions.RemoveEmptyEntries);
+                char[] delimiterChars = { '\r', '\n' }; //"\r\n"
+                string[] resFileLines = myResFile.ReadToEnd().Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
                 myResFile.Close();
                 myResFile = null;
 
@@ -369,16 +369,16 @@ namespace FirmwareUpdate
                 }
 
                 
-                char[] delimiterChars2 = { '\r', '\n' }; //"\r\n"
-                string[] verlines = strFWInfo.Split(delimiterChars2);
+                char[] delimiterChars = { '\r', '\n' }; //"\r\n"
+                string[] verlines = strFWInfo.Split(delimiterChars);
                 for (int i = 0; i < verlines.Length; i++)
                 {
                     // Text from the first '<' onward is cut from each line. A '<' at position 0 is
                     // kept because the test is > 0.
-                    int ff = verlines[i].IndexOf('<');
-                    if (ff > 0)
+                    int ndx = verlines[i].IndexOf('<');
+                    if (ndx > 0)
                     {
-                        verlines[i] = verlines[i].Remove(ff);
+                        verlines[i] = verlines[i].Remove(ndx);
                     }
                 }
 
@@ -494,8 +494,8 @@ namespace FirmwareUpdate
             string[] fwFileLines;
             try
             {
-                char[] delimiterChars2 = { '\r', '\n' }; //"\r\n"
-                fwFileLines = readFile2Strs(fwFileName, delimiterChars2);
+                char[] delimiterChars = { '\r', '\n' }; //"\r\n"
+                fwFileLines = readFile2Strs(fwFileName, delimiterChars);
                 if (fwFileLines == null)
                 {
                     return false;
@@ -1155,10 +1155,10 @@ namespace FirmwareUpdate
                         status = restartAndRetry(fileLines);
                     }
 
-                    // Relies on the numeric order of fwu_status: values below 5 end the file
-                    // attempt with that status. retryFile is returned without an error report,
-                    // which would close the port, so downloadFWandRetry can restart the file.
-                    if (((int)status) < 5)
+                    // Relies on the numeric order of fwu_status: values below success end the
+                    // file attempt with that status. retryFile is returned without an error
+                    // report, which would close the port, so downloadFWandRetry can restart it.
+                    if (status < fwu_status.success)
                     {
                         string errStr = "Error sending line. type:" + type.ToString() + " Number: " + currentLineInFile.ToString();
                         if (status != fwu_status.retryFile) reportError(errStr, fwu_MsgType.error);
@@ -1282,8 +1282,6 @@ namespace FirmwareUpdate
 
         private fwu_status sendDataLines(string[] fileLines)
         {
-            fwu_status status;
-
             try
             {
                 if (currentLineInFile < 1)
@@ -1317,8 +1315,7 @@ namespace FirmwareUpdate
                     currentLineInFile++;
                 }
 
-                status = convertSend(line2Send);
-                return status;
+                return convertSend(line2Send);
             }
             catch
             {
@@ -1383,7 +1380,7 @@ namespace FirmwareUpdate
             checksum += (data[i++]);
             // Packet length is the data count plus the four header bytes (count, address MSB,
             // address LSB, type). The leading ':' and the checksum are added later by SendPacket.
-            len = (short)(itr + 4);
+            len = itr + 4;
             // The count is a two-hex-digit field, so it cannot exceed 0xFF here. The check fails
             // only if hexStrToShort returns a larger value.
             if (itr > PKT_SIZE_MAX)
@@ -1391,18 +1388,18 @@ namespace FirmwareUpdate
                 return (-4);
             }
 
-            len = (short)(itr + 4);
+            len = itr + 4;
 
             // Data bytes start at character 9 and take two hex digits each, so the checksum pair
             // sits at 9 + 2*count. Example: count 0x10 puts the checksum at characters 41-42.
-            int jjj = itr * 2 + 9;
-            for (int j = 9; j < jjj; j += 2)		//copy data 
+            int checksumPos = itr * 2 + 9;
+            for (int j = 9; j < checksumPos; j += 2)		//copy data 
             {
                 data[i] = hexStrToShort(ember_data.Substring(j, 2));
                 checksum += (data[i++]);
 
             }
-            data[i] = hexStrToShort(ember_data.Substring(jjj, 2));	/* get check sum */
+            data[i] = hexStrToShort(ember_data.Substring(checksumPos, 2));	/* get check sum */
             // Two's-complement of the low byte of the sum of count, address and type bytes plus
             // the data bytes, so the whole record sums to zero mod 256. Example: bytes
             // 0x10,0x00,0x00,0x00 sum 0x10, giving checksum 0xF0.
@@ -1486,10 +1483,7 @@ namespace FirmwareUpdate
         }
         private string getCheckSumStr(string ln)
         {
-            int res;
-            res = calculateCheckSum(ln);
-            string ss = res.ToString("X2");
-            return ss;
+            return calculateCheckSum(ln).ToString("X2");
         }
         private int calculateCheckSum(string line2Send)
         {
@@ -1558,8 +1552,7 @@ namespace FirmwareUpdate
             }
 
 
-            fwu_status stat = sendLineGetResponse(data, LineType.Erase, len);
-            return stat;
+            return sendLineGetResponse(data, LineType.Erase, len);
 
         }
 
@@ -1703,7 +1696,6 @@ namespace FirmwareUpdate
 
             SendPacket(data, len);
             drvRes = fwuComPort.waitForDriveResponse((SimpleSerialPort.LineType)lineType);
-            string test = "Line: " + currentLineInFile + ", type: " + lineType + ", Response: " + drvRes; ;
             if (drvRes > 0)
             {
                 return fwu_status.success;

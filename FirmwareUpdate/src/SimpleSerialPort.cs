@@ -166,8 +166,7 @@ namespace FirmwareUpdate
             {
                 if (myComPort == null) return "";
                 if (!myComPort.IsOpen) return "";
-                string s = myComPort.ReadExisting();
-                return s;
+                return myComPort.ReadExisting();
             }
             catch
             {
