@@ -20,7 +20,7 @@ namespace FirmwareUpdateApp
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FirmwareUpdateForm));
             this.btnStart = new System.Windows.Forms.Button();
             this.progressBar1 = new System.Windows.Forms.ProgressBar();
-            this.btnSW = new System.Windows.Forms.Button();
+            this.btnBrowse = new System.Windows.Forms.Button();
             this.tbFwFileName = new System.Windows.Forms.TextBox();
             this.grpEmberMode = new System.Windows.Forms.GroupBox();
             this.rbHardware = new System.Windows.Forms.RadioButton();
@@ -94,15 +94,15 @@ namespace FirmwareUpdateApp
             this.progressBar1.Size = new System.Drawing.Size(487, 12);
             this.progressBar1.TabIndex = 1;
             // 
-            // btnSW
+            // btnBrowse
             // 
-            this.btnSW.Location = new System.Drawing.Point(413, 33);
-            this.btnSW.Name = "btnSW";
-            this.btnSW.Size = new System.Drawing.Size(69, 23);
-            this.btnSW.TabIndex = 3;
-            this.btnSW.Text = "Browse";
-            this.btnSW.UseVisualStyleBackColor = true;
-            this.btnSW.Click += new System.EventHandler(this.btnBrowse_Click);
+            this.btnBrowse.Location = new System.Drawing.Point(413, 33);
+            this.btnBrowse.Name = "btnBrowse";
+            this.btnBrowse.Size = new System.Drawing.Size(69, 23);
+            this.btnBrowse.TabIndex = 3;
+            this.btnBrowse.Text = "Browse";
+            this.btnBrowse.UseVisualStyleBackColor = true;
+            this.btnBrowse.Click += new System.EventHandler(this.btnBrowse_Click);
             // 
             // tbFwFileName
             // 
@@ -450,7 +450,7 @@ namespace FirmwareUpdateApp
             // grpFwPath
             // 
             this.grpFwPath.Controls.Add(this.tbFwFileName);
-            this.grpFwPath.Controls.Add(this.btnSW);
+            this.grpFwPath.Controls.Add(this.btnBrowse);
             this.grpFwPath.Location = new System.Drawing.Point(12, 113);
             this.grpFwPath.Name = "grpFwPath";
             this.grpFwPath.Size = new System.Drawing.Size(488, 65);
@@ -638,7 +638,7 @@ namespace FirmwareUpdateApp
 
         private System.Windows.Forms.Button btnStart;
         private System.Windows.Forms.ProgressBar progressBar1;
-        private System.Windows.Forms.Button btnSW;
+        private System.Windows.Forms.Button btnBrowse;
         private System.Windows.Forms.TextBox tbFwFileName;
         private System.Windows.Forms.GroupBox grpEmberMode;
         private System.Windows.Forms.RadioButton rbHardware;

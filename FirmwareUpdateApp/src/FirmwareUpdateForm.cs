@@ -1408,8 +1408,7 @@ namespace FirmwareUpdateApp
             driveSerialNumber = driveSerialNumber.Replace("Serial Number:","");
             modelVersion += addIdItem("Motor number", response);
            
-            string identificationStr = response1 + modelNameDetails + modelVersion;
-            return identificationStr;
+            return response1 + modelNameDetails + modelVersion;
         }
 
         private string addIdItem(string ItemName, Byte[] response)
@@ -1452,15 +1451,13 @@ namespace FirmwareUpdateApp
 
         private string getValuefromResponse(string response, string key)
         {
-            string response1    = "N/A";
             char[] delimiternl = { '\r', '\n' };
 
             // convert response in a lines array. Split takes 2 chars because of "CRLF"
             string[] drvResponse    = response.Split(delimiternl);
             // Split on CR and LF separately yields empty entries between them; they do not match a
             // key.
-            response1               = getValuebyKey(drvResponse, key, false);
-            return response1;
+            return getValuebyKey(drvResponse, key, false);
         }
         private string getValuebyKey(string[] lines, string key, bool allLines = false)
         {
