@@ -8,7 +8,7 @@ namespace FirmwareUpdate.Tests
     public class DownloadTests
     {
         [Fact]
-        public void J4_SoftwareModeDownloadsMergedRecordsIntoTheDrive()
+        public void SoftwareModeDownloadsMergedRecordsIntoTheDrive()
         {
             using (var line = new Line().Start())
             {
@@ -23,7 +23,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J5_AnOlderResidentIsReplacedBeforeTheFirmware()
+        public void AnOlderResidentIsReplacedBeforeTheFirmware()
         {
             using (var line = new Line().Start())
             {
@@ -44,7 +44,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J6_TheSecondModelLeavesModbusForTheDownload()
+        public void TheSecondModelLeavesModbusForTheDownload()
         {
             using (var line = new Line())
             {
@@ -59,7 +59,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J7_HardwareModeSendsTheEmberAgainstItsEchoThenTheFirmware()
+        public void HardwareModeSendsTheEmberAgainstItsEchoThenTheFirmware()
         {
             using (var line = new Line())
             {
@@ -79,7 +79,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J8_WithoutOptimizationEachRecordIsItsOwnPacket()
+        public void WithoutOptimizationEachRecordIsItsOwnPacket()
         {
             using (var line = new Line().Start())
             {
@@ -92,7 +92,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J9_HighSpeedSwitchesTheDriveTo115200BeforeTheDownload()
+        public void HighSpeedSwitchesTheDriveTo115200BeforeTheDownload()
         {
             using (var line = new Line().Start())
             {
@@ -106,7 +106,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J14_ADriveThatKeepsAskingForTheFileAgainEndsInAnError()
+        public void ADriveThatKeepsAskingForTheFileAgainEndsInAnError()
         {
             using (var line = new Line().Start())
             {

@@ -17,7 +17,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J2_BrowseFiltersFirmwareFilesAndPutsTheChosenOneInTheBox()
+        public void BrowseFiltersFirmwareFilesAndPutsTheChosenOneInTheBox()
         {
             using (var line = new Line())
             using (var window = new Window(line, Options(line)))
@@ -40,7 +40,7 @@ namespace FirmwareUpdate.Tests
         [Theory]
         [InlineData("CDHD")]
         [InlineData("LXM28")]
-        public void J3_ConnectShowsTheDriveAndTheFileAndSavesTheOptions(string model)
+        public void ConnectShowsTheDriveAndTheFileAndSavesTheOptions(string model)
         {
             using (var line = new Line())
             {
@@ -79,7 +79,7 @@ namespace FirmwareUpdate.Tests
         [Theory]
         [InlineData("CDHD", "connected in ascii")]
         [InlineData("LXM28", "Connected to Drive: Vendor Name")]
-        public void J10_ConnectOnStartFindsTheDriveAndGivesBackTheUsersSettings(string model, string found)
+        public void ConnectOnStartFindsTheDriveAndGivesBackTheUsersSettings(string model, string found)
         {
             using (var line = new Line())
             {
@@ -102,7 +102,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J10_ASilentLineIsNotTakenForADriveWhenConnectingOnStart()
+        public void ASilentLineIsNotTakenForADriveWhenConnectingOnStart()
         {
             using (var line = new Line())
             using (var window = new Window(line, Options(line)))
@@ -127,7 +127,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J11_ProductionModeHidesTheSettingsAndDownloadsTheOneFileBesideTheExe()
+        public void ProductionModeHidesTheSettingsAndDownloadsTheOneFileBesideTheExe()
         {
             string firmware = Path.Combine(Window.Dir, "Production_FW.i00");
             try
@@ -157,7 +157,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J13_SaveOptionsAndExitWriteTheOptionsOnScreen()
+        public void SaveOptionsAndExitWriteTheOptionsOnScreen()
         {
             using (var line = new Line())
             using (var window = new Window(line, Options(line)))

@@ -40,7 +40,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J1_StartWritesTheDefaultOptionsAndStartsTheLogFresh()
+        public void StartWritesTheDefaultOptionsAndStartsTheLogFresh()
         {
             string dir = Line.Scratch();
             File.WriteAllText(Path.Combine(dir, "FirmwareUpdate.Log"), "an earlier session\n");
@@ -76,7 +76,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J12_AnUnattendedDownloadExitsWithTheLastMessageType()
+        public void AnUnattendedDownloadExitsWithTheLastMessageType()
         {
             using (var line = new Line().Start())
             {
@@ -98,7 +98,7 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void J13_ShowLogOpensTheLogInNotepad()
+        public void ShowLogOpensTheLogInNotepad()
         {
             string dir = Line.Scratch();
             Process program = Start(dir, true);
